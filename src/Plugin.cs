@@ -40,7 +40,16 @@ namespace AldeLio
                 "Show dyed capes in their colors, yours and other players'.");
             BarberPanel = Config.Bind("General", "Barber panel", true,
                 "Show the Cape color panel at the barber.");
+            Holster.Enabled = Config.Bind("Holster", "Enabled", true,
+                "Let the adjust key move and tilt what hangs on your back.");
+            Holster.AdjustKey = Config.Bind("Holster", "Adjust key", KeyCode.RightControl,
+                "Hold it and use the arrows, Page Up/Down, Home and End to place what hangs on your back.");
             new Harmony(Id).PatchAll(typeof(Plugin).Assembly);
+        }
+
+        private void Update()
+        {
+            Holster.Update();
         }
 
         // A color is the six hex digits of the 0xRRGGBB it is shown as.
