@@ -18,7 +18,7 @@ using Object = UnityEngine.Object;
 
 public sealed class World
 {
-    public const float FrameTime = 0.02f;
+    private const float FrameTime = 0.02f;
     private const Utils.IterativeSearchType Deep = Utils.IterativeSearchType.DepthFirst;
     private const string Usage = "commands: wear <cape|none>, back <right|none> <left|none>, barber, hide, show, " +
         "slide <hue|saturation|brightness> <0..1>, nodye, apply, cancel, stand, hold|release|press <key>, menu, " +
@@ -27,7 +27,7 @@ public sealed class World
     private static List<GameObject> plugins;
     private static World current;
 
-    public readonly List<GameObject> Scene = new List<GameObject>();
+    private readonly List<GameObject> Scene = new List<GameObject>();
     public readonly Player Local;
     public readonly PlayerCustomizaton Barber;
     public readonly RectTransform Frame;
@@ -136,7 +136,7 @@ public sealed class World
     }
 
     // One frame: the peer's client gets this player's ZDO, then every live behaviour's Update runs.
-    public void Step()
+    private void Step()
     {
         Time.time += FrameTime;
         if (Peer)
