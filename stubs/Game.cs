@@ -27,13 +27,13 @@ public static class StringExtensionMethods
     }
 }
 
-public readonly record struct ZDOID(long UserID, uint ID);
+public readonly record struct ZDOID(uint ID);
 
 // A networked object's data; the client that owns it writes it, the others get copies.
 public class ZDO
 {
     private static uint made;
-    public ZDOID m_uid = new ZDOID(1, ++made);
+    public ZDOID m_uid = new ZDOID(++made);
     public bool m_owned;
     public Dictionary<int, object> m_data = new Dictionary<int, object>();
 

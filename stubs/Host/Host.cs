@@ -225,8 +225,9 @@ public sealed class World
 
     private void Wear(int slot, string prefab)
     {
-        var item = prefab == "none" ? null : ObjectDB.instance.GetItemPrefab(prefab);
-        Zdo(Local).Set(slot, item ? prefab.GetStableHashCode() : prefab == "none" ? 0 : throw new ArgumentException("no item " + prefab));
+        var hash = prefab == "none" ? 0
+            : ObjectDB.instance.GetItemPrefab(prefab) ? prefab.GetStableHashCode() : throw new ArgumentException("no item " + prefab);
+        Zdo(Local).Set(slot, hash);
     }
 
     private void Slide(int index, float value)
@@ -251,21 +252,21 @@ public sealed class World
         System.Console.WriteLine(key + " = " + entry.BoxedValue);
     }
 
-    // The cape colour panel, when it is on screen.
-    private GameObject Panel()
+    // The cape colour panel, when it is on screen, else null.
+    private Transform ShownPanel()
     {
         var panel = Utils.FindChild(Barber.m_rootPanel.transform, "AldeLio_CapePanel", Deep);
-        return Barber.m_rootPanel.activeSelf && panel && panel.gameObject.activeSelf
-            ? panel.gameObject
-            : throw new ArgumentException("the cape color panel is not open");
+        return Barber.m_rootPanel.activeSelf && panel && panel.gameObject.activeSelf ? panel : null;
     }
+
+    private GameObject Panel() => ShownPanel()?.gameObject ?? throw new ArgumentException("the cape color panel is not open");
 
     // What a player would see, without running a frame.
     public string Look()
     {
         var seen = new StringWriter();
-        var panel = Barber.m_rootPanel.activeSelf ? Utils.FindChild(Barber.m_rootPanel.transform, "AldeLio_CapePanel", Deep) : null;
-        if (panel && panel.gameObject.activeSelf)
+        var panel = ShownPanel();
+        if (panel)
         {
             seen.WriteLine("panel: " + string.Join(" | ", panel.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text)) +
                 "; swatch " + Utils.FindChild(panel, "AldeLio_Swatch", Deep).GetComponent<Image>().color +
