@@ -177,7 +177,7 @@ namespace AldeLio
         {
             var prefab = CapePrefab(hash);
             Color color;
-            return prefab && Saved(player).TryGetValue(prefab.name, out color) ? color : (Color?)null;
+            return prefab && Saved(player).TryGetValue(prefab.name, out color) ? color : null;
         }
 
         // Writes the color the wearer asked for into the player's ZDO, which everyone's client reads.
@@ -201,23 +201,23 @@ namespace AldeLio
 
                 next = Time.time + 0.25f;
 
-                var view = CharacterView(__instance)?.GetZDO();
-                if (view == null || !view.IsOwner())
+                var zdo = CharacterView(__instance)?.GetZDO();
+                if (zdo == null || !zdo.IsOwner())
                 {
                     return;
                 }
 
-                var shoulder = view.GetInt(ZDOVars.s_shoulderItem, 0);
+                var shoulder = zdo.GetInt(ZDOVars.s_shoulderItem, 0);
                 var packed = shoulder == 0
                     ? 0
                     : Packed(Previewing ? Preview : SavedColor(__instance, shoulder));
-                if (view.GetInt(ZdoKey, 0) != packed)
+                if (zdo.GetInt(ZdoKey, 0) != packed)
                 {
-                    view.Set(ZdoKey, packed);
+                    zdo.Set(ZdoKey, packed);
                 }
-                if (view.GetInt(ZdoFor, 0) != shoulder)
+                if (zdo.GetInt(ZdoFor, 0) != shoulder)
                 {
-                    view.Set(ZdoFor, shoulder);
+                    zdo.Set(ZdoFor, shoulder);
                 }
             }
         }
@@ -252,10 +252,10 @@ namespace AldeLio
                     return;
                 }
 
-                var view = View(__instance)?.GetZDO();
-                var packed = ShowColors.Value && view != null &&
-                    view.GetInt(ZdoFor, 0) == Drawn(__instance)
-                    ? view.GetInt(ZdoKey, 0)
+                var zdo = View(__instance)?.GetZDO();
+                var packed = ShowColors.Value && zdo != null &&
+                    zdo.GetInt(ZdoFor, 0) == Drawn(__instance)
+                    ? zdo.GetInt(ZdoKey, 0)
                     : 0;
 
                 var instances = Instances(__instance);
