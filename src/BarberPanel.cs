@@ -40,9 +40,9 @@ internal static class BarberPanel
     private static void Load()
     {
         var local = Player.m_localPlayer;
-        var slot = Plugin.ShownCape(local);
-        var prefab = Plugin.CapePrefab(slot);
-        Color.RGBToHSV(Plugin.SavedColor(local, slot) ?? Color.white,
+        var hash = Plugin.ShownCape(local);
+        var prefab = Plugin.CapePrefab(hash);
+        Color.RGBToHSV(Plugin.SavedColor(local, hash) ?? Color.white,
             out var hue, out var saturation, out var value);
 
         syncing = true;

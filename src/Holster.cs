@@ -407,7 +407,7 @@ namespace AldeLio
                 // The quiver gets its setting defaults back; anything else loses its saved entry
                 // and is reapplied, which restores the recorded game placement.
                 if (target.Quiver) SetQuiver(QuiverDefault(true), QuiverDefault(false), target.Item);
-                else { Dictionary<string, Place> gone = Mine(player); gone.Remove(target.Name); SaveMine(player, gone); ApplyAll(player.GetComponent<VisEquipment>()); }
+                else { Dictionary<string, Place> kept = Mine(player); kept.Remove(target.Name); SaveMine(player, kept); ApplyAll(player.GetComponent<VisEquipment>()); }
                 player.Message(MessageHud.MessageType.TopLeft, target.Shown + ": back where the game puts it");
                 return;
             }

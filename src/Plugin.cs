@@ -320,9 +320,9 @@ namespace AldeLio
 
                     // The tint multiplies the color of the first material under it that has one.
                     var existing = Color.white;
-                    foreach (var artwork in tintRoot.GetComponentsInChildren<Renderer>(true))
+                    foreach (var renderer in tintRoot.GetComponentsInChildren<Renderer>(true))
                     {
-                        var material = artwork.sharedMaterial;
+                        var material = renderer.sharedMaterial;
                         if (material && material.HasProperty(ColorId))
                         {
                             existing = material.GetColor(ColorId);
