@@ -1,12 +1,11 @@
 using System.Linq;
+using AldeLio;
 using BetterArchery;
 using UnityEngine;
 using Xunit;
 
 public class HolsterTests
 {
-    private const string SaveKey = "AldeLio.Holster";
-
     private static Transform Item(Player player, string name) => Utils.FindChild(player.transform, name, Utils.IterativeSearchType.DepthFirst);
 
     private static Vector3 GamePlace(string prefab) =>
@@ -39,8 +38,8 @@ public class HolsterTests
 
         Assert.Contains("Bronze Axe moved", world.Do("press UpArrow"));
         Near(before + new Vector3(0f, 0.01f, 0f), axe.position);
-        Assert.StartsWith("AxeBronze=", world.Local.m_customData[SaveKey]);
-        Assert.Equal(world.Local.m_customData[SaveKey], World.Zdo(world.Local).GetString(SaveKey.GetStableHashCode(), ""));
+        Assert.StartsWith("AxeBronze=", world.Local.m_customData[Holster.SaveKey]);
+        Assert.Equal(world.Local.m_customData[Holster.SaveKey], World.Zdo(world.Local).GetString(Holster.SaveKey.GetStableHashCode(), ""));
     }
 
     [Fact]
@@ -71,7 +70,7 @@ public class HolsterTests
         world.Do("press UpArrow");
         Assert.Contains("Bronze Axe: back where the game puts it", world.Do("press End"));
         Near(at, axe.localPosition);
-        Assert.False(world.Local.m_customData.ContainsKey(SaveKey));
+        Assert.False(world.Local.m_customData.ContainsKey(Holster.SaveKey));
     }
 
     [Fact]
@@ -112,7 +111,7 @@ public class HolsterTests
     public void TheTextDropsBadEntriesAndReadsBackTheSame()
     {
         var world = new World();
-        world.Local.m_customData[SaveKey] = "AxeBronze=0,0.05,0,0,0,0;BowFineWood=1,2,3;=1,1,1,0,0,0;AxeBronze=x,0,0,0,0,0;Junk";
+        world.Local.m_customData[Holster.SaveKey] = "AxeBronze=0,0.05,0,0,0,0;BowFineWood=1,2,3;=1,1,1,0,0,0;AxeBronze=x,0,0,0,0,0;Junk";
         world.Do("back AxeBronze BowFineWood");
         Near(GamePlace("AxeBronze") + new Vector3(0f, 0.05f, 0f), Item(world.Local, "AxeBronze").localPosition);
         Near(GamePlace("BowFineWood"), Item(world.Local, "BowFineWood").localPosition);
