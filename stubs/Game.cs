@@ -276,23 +276,21 @@ public class Localize : MonoBehaviour { }
 // Marks a widget that a gamepad can reach; the stand-in does nothing with it.
 public class UIGamePad : MonoBehaviour { }
 
+// The host opens no chat, console or inventory; only the menu.
 public class Chat : MonoBehaviour
 {
     public static Chat instance;
-    public bool m_focused;
-    public bool HasFocus() => m_focused;
+    public bool HasFocus() => false;
 }
 
 public class Console
 {
-    public static bool m_visible;
-    public static bool IsVisible() => m_visible;
+    public static bool IsVisible() => false;
 }
 
 public class InventoryGui
 {
-    public static bool m_visible;
-    public static bool IsVisible() => m_visible;
+    public static bool IsVisible() => false;
 }
 
 public class Menu
